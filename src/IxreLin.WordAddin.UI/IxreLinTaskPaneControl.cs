@@ -158,7 +158,7 @@ namespace IxreLin.WordAddin.Beta.UI
 
         public static Uri ResolveWebAppUri()
         {
-            if (!Uri.TryCreate(WebAppUrl, UriKind.Absolute, out var uri))
+            if (!Uri.TryCreate(Environment.GetEnvironmentVariable(EnvironmentVariable) ?? WebAppUrl, UriKind.Absolute, out var uri))
             {
                 throw new InvalidOperationException("The IxreLin VSTO web application URL is invalid.");
             }
