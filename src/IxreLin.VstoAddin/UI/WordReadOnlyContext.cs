@@ -49,7 +49,7 @@ internal sealed class WordReadOnlyContext : IWordCoreWriteContext, IWordReadOnly
             host_version = application.Version,
             protocol_version = "ixrelin.wordhost.v1",
             capability_level = coreWriteEnabled ? "core_write_beta" : "read_only",
-            writes_enabled = !coreWriteEnabled,
+            writes_enabled = coreWriteEnabled,
             core_write_enabled = coreWriteEnabled,
             document_available = document is not null
         };
