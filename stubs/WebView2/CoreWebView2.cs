@@ -20,15 +20,15 @@ public sealed class CoreWebView2Environment
 
 public sealed class CoreWebView2Settings
 {
-    public bool AreDevToolsEnabled { get; set; } = true;
+    public bool AreDevToolsEnabled { get; set; }
 
-    public bool AreDefaultContextMenusEnabled { get; set; } = true;
+    public bool AreDefaultContextMenusEnabled { get; set; }
 
-    public bool IsStatusBarEnabled { get; set; } = true;
+    public bool IsStatusBarEnabled { get; set; }
 
     public bool IsPasswordAutosaveEnabled { get; set; }
 
-    public bool IsGeneralAutofillEnabled { get; set; } = true;
+    public bool IsGeneralAutofillEnabled { get; set; }
 }
 
 public sealed class CoreWebView2
