@@ -1,5 +1,5 @@
 // Stands in for Microsoft Word (Microsoft.Office.Interop.Word): a span of one story, its paragraphs,
-// character formatting and find. Formatting values stay on their objects; nothing renders them.
+// style, character formatting and find. Formatting values stay on their objects; nothing renders them.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -42,7 +42,7 @@ public sealed class Range
 
     public Find Find => new(this);
 
-    public object Style => "Normal";
+    public object Style => new Style("Normal");
 
     public void SetRange(int start, int end)
     {
@@ -99,6 +99,16 @@ public sealed class Paragraph
     public float LeftIndent { get; set; }
 
     public float FirstLineIndent { get; set; }
+}
+
+public sealed class Style
+{
+    internal Style(string nameLocal)
+    {
+        NameLocal = nameLocal;
+    }
+
+    public string NameLocal { get; }
 }
 
 public sealed class Font

@@ -64,6 +64,7 @@ public sealed class BridgeTests : IDisposable
         Assert.Equal("Intro text.", paragraph["text"]);
         Assert.Equal(0, paragraph["paragraph_index"]);
         Assert.Equal(3, context["paragraphCount"]);
+        Assert.Equal("Normal", ((Dictionary<string, object>)((object[])context["paragraphs"])[0])["style"]);
         Assert.Equal(6, context["selectionStart"]);
     }
 

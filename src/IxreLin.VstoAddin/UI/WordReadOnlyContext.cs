@@ -1577,7 +1577,7 @@ internal sealed class WordReadOnlyContext : IWordCoreWriteContext, IWordReadOnly
         foreach (Word.Paragraph paragraph in document.Paragraphs)
         {
             var range = paragraph.Range;
-            var style = Convert.ToString((object)range.Style) ?? string.Empty;
+            var style = (range.Style as Word.Style)?.NameLocal ?? string.Empty;
             var outlineLevel = Convert.ToInt32((object)paragraph.OutlineLevel);
             var isHeading = outlineLevel >= 1 && outlineLevel <= 9;
 
