@@ -1578,7 +1578,7 @@ internal sealed class WordReadOnlyContext : IWordCoreWriteContext, IWordReadOnly
         {
             var range = paragraph.Range;
             var style = (range.Style as Word.Style)?.NameLocal ?? string.Empty;
-            var outlineLevel = Convert.ToInt32((object)paragraph.OutlineLevel);
+            var outlineLevel = Convert.ToInt32(paragraph.OutlineLevel);
             var isHeading = outlineLevel >= 1 && outlineLevel <= 9;
 
             paragraphs.Add(new Dictionary<string, object?>
